@@ -108,6 +108,8 @@ namespace ConsoleApplication1
         }
         private static void LogToFile(string aString)
         {
+            System.IO.File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RasTouteAdd.log"),
+                string.Format("{0} {1}{2}", DateTime.Now, aString, Environment.NewLine));
         }
         static string ConvertiIp(string aIpSource)
         {
@@ -170,6 +172,7 @@ namespace ConsoleApplication1
                     LogToFile(string.Format("TROVATO IP PER GENERARE LA ROTTA"));
                     string interf = table.Table[i].dwForwardIfIndex.ToString();
                     RouteAdd(ipTerminale, "255.255.255.255", gateway, interf);
+                    runCommandRoutePrint();
                     return;
                 }
             }
