@@ -140,10 +140,15 @@ namespace ConsoleApplication1
             // The first call passes a null buffer so the API writes the required byte count into
             // iSize; the return code is ignored.
             int erro = NativeMethods.GetIpForwardTable(buffer, ref iSize, true);
-            // The second call fills the buffer sized by the first; if the table grows in between,
-            // the call fails and the old Size bytes are read as is.
-            buffer = Marshal.AllocHGlobal(iSize);
-            erro = NativeMethods.GetIpForwardTable(buffer, ref iSize, true);
+            // The next call fills the buffer sized by the first; if the table grows in between,
+            // it fails with ERROR_INSUFFICIENT_BUFFER (122) and the new size in iSize, so it is
+            // made again with a buffer of that size.
+            do
+            {
+                Marshal.FreeHGlobal(buffer);
+                buffer = Marshal.AllocHGlobal(iSize);
+                erro = NativeMethods.GetIpForwardTable(buffer, ref iSize, true);
+            } while (erro == 122);
 
             IPForwardTable table = ReadIPForwardTable(buffer);
 
