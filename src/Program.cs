@@ -56,7 +56,7 @@ namespace ConsoleApplication1
             IPFORWARDROW[] rows = new IPFORWARDROW[fwdtable.Size];
             // Rows start right after the 4-byte Size count, so the offset is SizeOf(uint) = 4, not
             // SizeOf(IPForwardTable), which would also count the one inline row.
-            IntPtr rowPtr = new IntPtr(tablePtr.ToInt64() + (long)Marshal.SizeOf(fwdtable.Size));
+            IntPtr rowPtr = new IntPtr(tablePtr.ToInt64() + Marshal.SizeOf(fwdtable.Size));
             for (int i = 0; i < fwdtable.Size; ++i)
             {
                 // Each row is copied out of the unmanaged buffer here, so the buffer can be freed
@@ -157,7 +157,7 @@ namespace ConsoleApplication1
             Marshal.FreeHGlobal(buffer);
             LogToFile(string.Format("Number of entries: {0}", table.Size));
             //----Go for a row, look into it
-            for (int i = 0; i < (int)table.Table.Length; i++)
+            for (int i = 0; i < table.Table.Length; i++)
             {
                 string ipAddress = new System.Net.IPAddress(table.Table[i].dwForwardNextHop).ToString();
 
