@@ -113,8 +113,7 @@ namespace ConsoleApplication1
         }
         static string ConvertiIp(string aIpSource)
         {
-            string ipSource = aIpSource;
-            string[] ipParts = ipSource.Split('.');
+            string[] ipParts = aIpSource.Split('.');
             string ipResult = "";
             foreach(string part in ipParts)
             {
